@@ -1,4 +1,4 @@
-using Activate;
+using RalbeTia.Activate;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -500,10 +500,9 @@ namespace RalbeTia
         {
             DBLicense lic = getLicenseByCode(code.ToString());
 
-            // Here an unmatched code is reported as DBFailure rather than Invalid.
             if (lic.ID == 0)
             {
-                return States.DBFailure;
+                return States.Invalid;
             }
 
             if (lic.FreeLicences() <= 0)
