@@ -58,7 +58,6 @@ namespace RalbeTia
             }
             catch (MySqlException ex)
             {
-                mySqlException = ex;
                 return new DBCodeResetResult(ex);
             }
             finally

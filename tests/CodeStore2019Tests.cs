@@ -21,8 +21,9 @@ namespace RalbeTia.Tests
         [Fact]
         public void ConnectsAndDisconnects()
         {
-            Assert.Equal(DataBase.ConectionStatus.eOk, new TestDB().Connect());
-            Assert.True(store.Disconnect());
+            var db = new TestDB();
+            Assert.Equal(DataBase.ConectionStatus.eOk, db.Connect());
+            Assert.True(db.Disconnect());
         }
 
         [Fact]
