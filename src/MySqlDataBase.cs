@@ -47,9 +47,8 @@ namespace RalbeTia
                 connection.Open();
                 return ConectionStatus.eOk;
             }
-            catch (MySqlException ex)
+            catch (MySqlException)
             {
-                mySqlException = ex;
                 return ConectionStatus.eFailedToConnect;
             }
         }
