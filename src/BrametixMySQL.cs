@@ -172,8 +172,8 @@ namespace RalbeTia
         {
             try
             {
-                return (DateTime)reader.GetDateTime("Start_Date");
-            }catch(Exception e)
+                return reader.GetDateTime("Start_Date");
+            }catch(Exception)
             {
                 return new DateTime();
             }
