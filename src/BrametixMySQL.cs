@@ -143,7 +143,7 @@ namespace RalbeTia
                         string previousLIC = reader["PreviousLic"].ToString();
                         string host = reader["HostName"].ToString();
                         string hosthash = reader["HostHash"].ToString();
-                        DateTime dt = encodeTime(reader);
+                        DateTime dt = readStartDate(reader);
 
                         dbr = new DBRecord(cod, state, pcid, dt, previousLIC,host,hosthash);
                         dbr.Host = host; dbr.HostHash = hosthash;
@@ -168,7 +168,7 @@ namespace RalbeTia
         /// Any failure reading Start_Date, including a NULL column, yields default(DateTime), which
         /// is year 1 at midnight.
         /// </summary>
-        private DateTime encodeTime(MySqlDataReader reader)
+        private DateTime readStartDate(MySqlDataReader reader)
         {
             try
             {
@@ -551,7 +551,7 @@ namespace RalbeTia
                             code = reader["Code"].ToString(),
                             action = DBEvents.ACTIVATED,
                             PCID = reader["PCID"].ToString(),
-                            TimeStamp = encodeTime(reader),
+                            TimeStamp = readStartDate(reader),
                             HostHash = reader["HostHash"].ToString(),
                             HostName = reader["HostName"].ToString()
                         };
