@@ -188,7 +188,7 @@ namespace RalbeTia
             DBRecord dbr = AskForCode(code);
 
             // AskForCode can return null on a database error, in which case this line throws.
-            bool firstActivation = !dbr.HaveBeedActivatedBefore();
+            bool firstActivation = !dbr.HaveBeenActivatedBefore();
             string sql = "UPDATE `codes`  SET `PCID` = ?PCID,`State` = 'Active'";
             if(firstActivation)
                 sql+=",`Start_Date` = ?Start_Date";

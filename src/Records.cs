@@ -53,7 +53,7 @@ namespace RalbeTia
         /// <summary>
         /// A code that was never activated has no start date, read as default(DateTime).
         /// </summary>
-        public bool HaveBeedActivatedBefore()
+        public bool HaveBeenActivatedBefore()
         {
             return StartDate != default(DateTime);
         }

@@ -46,7 +46,7 @@ namespace RalbeTia.Tests
             DBRecord record = store.AskForCode("A");
             Assert.True(record.IsInitialized());
             Assert.Equal("Free", record.State);
-            Assert.False(record.HaveBeedActivatedBefore());
+            Assert.False(record.HaveBeenActivatedBefore());
             Assert.False(store.AskForCode("B").IsInitialized());
         }
 
@@ -155,8 +155,8 @@ namespace RalbeTia.Tests
 
             var found = store.FindTheCode("AB").OrderBy(r => r.Code).ToList();
             Assert.Equal(new[] { "AB-1", "AB-2" }, found.Select(r => r.Code));
-            Assert.False(found[0].HaveBeedActivatedBefore());
-            Assert.True(found[1].HaveBeedActivatedBefore());
+            Assert.False(found[0].HaveBeenActivatedBefore());
+            Assert.True(found[1].HaveBeenActivatedBefore());
             Assert.Equal("hash", found[1].HostHash);
 
             Activation_DTO activation = store.GetActivation("AB").Value;
