@@ -83,8 +83,7 @@ namespace RalbeTia
                 cmd.Parameters.Add("?COUNT", MySqlDbType.UInt32).Value = count;
                 if (db.ExecuteNonQuery(cmd) > 0)
                 {
-                    long licID = cmd.LastInsertedId;
-                    return new DBCreateLicenseResult((int)licID);
+                    return new DBCreateLicenseResult((int)cmd.LastInsertedId);
                 }
                 return new DBCreateLicenseResult(DataBase.ConectionStatus.eUnexpectedError);
             }

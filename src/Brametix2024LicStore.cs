@@ -23,8 +23,7 @@ namespace RalbeTia
         {
             try
             {
-                string _code = request.code.ToString();
-                DBLicense lic = getLicenseByCode(_code);
+                DBLicense lic = getLicenseByCode(request.code.ToString());
 
                 // An unknown or invalid code answers with status OK and state Invalid, not an
                 // error status.
@@ -92,7 +91,7 @@ namespace RalbeTia
             return lic;
         }
 
-        private ActivationResponse evaluate(DBLicense lic, Activate.ActivationRequest request)
+        private ActivationResponse evaluate(DBLicense lic, ActivationRequest request)
         {
             
             
@@ -151,10 +150,8 @@ namespace RalbeTia
             {
                 // The new count comes from lic.ActiveLicences, read when the licence was loaded,
                 // not from the activeLicense value just fetched.
-                uint _activeLic = lic.ActiveLicences;
-                _activeLic++;
                 c.CommandText = "UPDATE `ACTIVATION_STATES` SET `Active` = ?Active WHERE `ACTIVATION_STATES`.`LICENSE_ID` = ?LICENSE_ID";
-                (c.Parameters.Add("?Active", MySqlDbType.UInt32)).Value = _activeLic;
+                (c.Parameters.Add("?Active", MySqlDbType.UInt32)).Value = lic.ActiveLicences + 1;
                 (c.Parameters.Add("?LICENSE_ID", MySqlDbType.UInt32)).Value = lic.ID;
             }
             ExecuteNonQuery(c);
@@ -266,15 +263,10 @@ namespace RalbeTia
                 }
 
 
-                // Return only gets here after canReturn saw a nonzero count for the licence.
-                uint _activeLic = lic.ActiveLicences;
-                _activeLic--;
-                
-
-
                 MySqlCommand c = new MySqlCommand();
                 c.CommandText = "UPDATE `ACTIVATION_STATES` SET `Active` = ?Active WHERE `ACTIVATION_STATES`.`LICENSE_ID` = ?LICENSE_ID";
-                (c.Parameters.Add("?Active", MySqlDbType.UInt32)).Value = _activeLic;
+                // Return only gets here after canReturn saw a nonzero count for the licence.
+                (c.Parameters.Add("?Active", MySqlDbType.UInt32)).Value = lic.ActiveLicences - 1;
                 (c.Parameters.Add("?LICENSE_ID", MySqlDbType.UInt32)).Value = lic.ID;
 
 
@@ -384,8 +376,7 @@ namespace RalbeTia
             if (activations.Count == 0)
                 return null;
 
-            DateTime? firstTimeStamp = activations.OrderBy(a => a.TimeStamp).First().TimeStamp;
-            return firstTimeStamp;
+            return activations.OrderBy(a => a.TimeStamp).First().TimeStamp;
         }
 
         /// <summary>
@@ -498,7 +489,7 @@ namespace RalbeTia
 
         public States Check(string code)
         {
-            DBLicense lic = getLicenseByCode(code.ToString());
+            DBLicense lic = getLicenseByCode(code);
 
             if (lic.ID == 0)
             {
