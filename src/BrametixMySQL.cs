@@ -69,9 +69,8 @@ namespace RalbeTia
             return _auth.Pass;
         }
         /// <summary>
-        /// Maps MySQL error numbers to a status: 0 is a general connect failure, 1042 host
-        /// unreachable, 1044 access denied to the database, 1045 bad credentials, 1049 unknown
-        /// database. The raw message is shown first in every case.
+        /// Maps the MySQL error to a status, where number 0 is a general connect failure. The raw
+        /// message is shown first in every case.
         /// </summary>
         public override ConectionStatus Connect()
         {
@@ -84,16 +83,16 @@ namespace RalbeTia
             catch (MySqlException ex)
             {
                 MessageBox.Show(ex.Message);
-                switch (ex.Number)
+                switch ((MySqlErrorCode)ex.Number)
                 {
                     case 0:
                         MessageBox.Show("Cannot connect to server.  Contact administrator");
                         return ConectionStatus.eFailedToConnect;
-                    case 1042:
+                    case MySqlErrorCode.UnableToConnectToHost:
                         return ConectionStatus.eServerNotRuning;
-                    case 1044: return ConectionStatus.eNoPermision;
-                    case 1045: return ConectionStatus.eAutorizationFailed;
-                    case 1049: return ConectionStatus.eNoSuchDataBase;
+                    case MySqlErrorCode.DatabaseAccessDenied: return ConectionStatus.eNoPermision;
+                    case MySqlErrorCode.AccessDenied: return ConectionStatus.eAutorizationFailed;
+                    case MySqlErrorCode.UnknownDatabase: return ConectionStatus.eNoSuchDataBase;
                     default:
                         Console.WriteLine(ex.Message);
                         return ConectionStatus.eUnexpectedError;
